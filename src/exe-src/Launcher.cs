@@ -63,6 +63,7 @@ internal class Launcher : Form {
         try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch {}
         BuildUi();
         Shown += delegate {
+            if (!File.Exists(cfgPath)) ShowSettings(true);
             Apply();
             UpdatePlayState();
             if (PlayOnStart) { PlayOnStart = false; BeginInvoke((MethodInvoker)delegate { Play(); }); }

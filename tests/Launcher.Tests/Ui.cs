@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -29,6 +30,40 @@ internal static class Ui {
             Thread.Sleep(20);
         }
         return true;
+    }
+
+    // answers the modal dialogs as they come up, one step each, on this thread's message loop
+    public static void Answer(params Action<Form>[] steps) {
+        int i = 0;
+        Form last = null;
+        bool lastHidden = false;
+        System.Windows.Forms.Timer t = new System.Windows.Forms.Timer();
+        t.Interval = 100;
+        t.Tick += delegate {
+            if (i >= steps.Length) { t.Stop(); return; }
+            if (last != null && !last.Visible) lastHidden = true;
+            Form top = null;
+            foreach (Form f in Application.OpenForms) if (f.Modal && f.Visible) top = f;
+            if (top == null || (top == last && !lastHidden)) return;
+            last = top; lastHidden = false;
+            steps[i++](top);
+        };
+        t.Start();
+    }
+
+    // clicks a button of a dialog once the current timer tick is over
+    public static void Click(Form f, string text) {
+        foreach (Control c in f.Controls) {
+            Button b = c as Button;
+            if (b != null && b.Text == text) { f.BeginInvoke((MethodInvoker)delegate { b.PerformClick(); }); return; }
+        }
+        throw new Exception("No button " + text + " on " + f.Text);
+    }
+
+    public static List<Control> Find(Form f, Type type) {
+        List<Control> found = new List<Control>();
+        foreach (Control c in f.Controls) if (type.IsInstanceOfType(c)) found.Add(c);
+        return found;
     }
 
     public static T Get<T>(object o, string name) {
