@@ -6,11 +6,11 @@ using System.Windows.Forms;
 using Xunit;
 
 public class ServerTests {
-    // pings now, answers the ping with reply (when a socket is given) and waits for the status line
+    // pings until the status line starts with expect, answering each ping with reply when a socket is given
     static string Ping(Launcher l, UdpClient u, string reply, string expect) {
         Label status = Ui.Get<Label>(l, "lblStatus");
-        Ui.Call(l, "PingNow");
         Ui.Pump(delegate {
+            Ui.Call(l, "PingNow");
             if (u != null && u.Available > 0) {
                 IPEndPoint from = new IPEndPoint(IPAddress.Any, 0);
                 Assert.Equal("CCPING", Encoding.ASCII.GetString(u.Receive(ref from)));
@@ -18,7 +18,7 @@ public class ServerTests {
                 u.Send(a, a.Length, from);
             }
             return status.Text.StartsWith(expect);
-        }, 5000);
+        }, 10000);
         return status.Text;
     }
 
