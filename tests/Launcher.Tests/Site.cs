@@ -46,15 +46,12 @@ internal class Site : IDisposable {
     // a new folder holding these path=content files
     public static string Game(string name, params string[] files) {
         string d = Fresh(name);
-        foreach (string f in files) Write(d, f);
+        foreach (string f in files) {
+            string[] p = f.Split('=');
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(d, p[0])));
+            File.WriteAllText(Path.Combine(d, p[0]), p[1]);
+        }
         return d;
-    }
-
-    public static void Write(string dir, string pathEqContent) {
-        string[] p = pathEqContent.Split('=');
-        string full = Path.Combine(dir, p[0]);
-        Directory.CreateDirectory(Path.GetDirectoryName(full));
-        File.WriteAllText(full, p[1]);
     }
 
     // an Updater joined as the launcher's MakeUpdater joins it, with Cfg as its settings
