@@ -571,7 +571,7 @@ internal class Launcher : Form {
                     string f = Encoding.ASCII.GetString(r);
                     if (f.StartsWith("CCPONG")) {
                         up = true;
-                        res = "Server online (" + sw.ElapsedMilliseconds + " ms)\r\n" + f.Substring(7).Trim();
+                        res = "Server online (" + sw.ElapsedMilliseconds + " ms)\r\n" + f.Substring(6).Trim();
                     } else res = "Server answered, but not as expected";
                 }
             } catch (SocketException) {

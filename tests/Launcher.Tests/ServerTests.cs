@@ -29,6 +29,7 @@ public class ServerTests {
             using (UdpClient u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 1111))) {
                 Assert.Matches(@"^Server online \(\d+ ms\)\r\n3 players, map Docks$", Ping(l, u, "CCPONG 3 players, map Docks", "Server online"));
                 Assert.Equal("Server answered, but not as expected", Ping(l, u, "HELLO", "Server answered"));
+                Assert.Matches(@"^Server online \(\d+ ms\)\r\n$", Ping(l, u, "CCPONG", "Server online"));
             }
         }
     }
