@@ -187,8 +187,8 @@ internal class Launcher : Form {
         lblTitle.ForeColor = Chalk;
         lblTitle.AutoSize = false;
         lblTitle.SetBounds(16, 16, 220, 44);
-        Label lt2 = new Label(); lt2.Text = "GANGWARS"; lt2.Font = new Font("Impact", 16); lt2.ForeColor = Brick;
-        lt2.AutoSize = false; lt2.SetBounds(18, 58, 220, 30);
+        Label lblSubtitle = new Label(); lblSubtitle.Text = "GANGWARS"; lblSubtitle.Font = new Font("Impact", 16); lblSubtitle.ForeColor = Brick;
+        lblSubtitle.AutoSize = false; lblSubtitle.SetBounds(18, 58, 220, 30);
         lblStatus = new Label(); lblStatus.Font = new Font("Segoe UI Semibold", 10f);
         lblStatus.SetBounds(18, 108, 214, 40); lblStatus.Text = "Server: checking...";
         lblAccount = new Label(); lblAccount.ForeColor = Muted;
@@ -224,7 +224,7 @@ internal class Launcher : Form {
             if (ShowSettings(false)) Apply();
         };
         left.Controls.Add(lblTitle);
-        left.Controls.Add(lt2);
+        left.Controls.Add(lblSubtitle);
         left.Controls.Add(lblStatus);
         left.Controls.Add(lblAccount);
         left.Controls.Add(btnPlay);
@@ -467,17 +467,17 @@ internal class Launcher : Form {
         SetCfgValue("patch", info.Version.ToString());
         pending = null; updRequired = false;
         if (info.LauncherNew) {
-            string ls;
+            string swapErr;
             string me = Application.ExecutablePath;
-            if (Updater.SwapLauncher(me, Path.Combine(baseDir, "CC_Launcher.new.exe"), out ls)) {
+            if (Updater.SwapLauncher(me, Path.Combine(baseDir, "CC_Launcher.new.exe"), out swapErr)) {
                 try { Process.Start(me, "--cleanup" + (playAfterApply ? " --play" : "")); } catch {}
                 Close();
                 return;
             }
             playAfterApply = false;
-            ShowUpd("The game files are updated, but the new launcher could not be installed:\n" + ls.Replace("NEEDADMIN ", ""), false);
+            ShowUpd("The game files are updated, but the new launcher could not be installed:\n" + swapErr.Replace("NEEDADMIN ", ""), false);
             UpdatePlayState();
-            if (ls.StartsWith("NEEDADMIN") && MessageBox.Show("The launcher itself needs administrator rights to update.\n\nRestart as administrator and press Update again?",
+            if (swapErr.StartsWith("NEEDADMIN") && MessageBox.Show("The launcher itself needs administrator rights to update.\n\nRestart as administrator and press Update again?",
                     Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                 RestartAsAdmin();
             return;
@@ -568,10 +568,10 @@ internal class Launcher : Form {
                     c.Send(q, q.Length, ep);
                     IPEndPoint remote = new IPEndPoint(IPAddress.Any, 0);
                     byte[] r = c.Receive(ref remote);
-                    string f = Encoding.ASCII.GetString(r);
-                    if (f.StartsWith("CCPONG")) {
+                    string reply = Encoding.ASCII.GetString(r);
+                    if (reply.StartsWith("CCPONG")) {
                         up = true;
-                        res = "Server online (" + sw.ElapsedMilliseconds + " ms)\r\n" + f.Substring(6).Trim();
+                        res = "Server online (" + sw.ElapsedMilliseconds + " ms)\r\n" + reply.Substring(6).Trim();
                     } else res = "Server answered, but not as expected";
                 }
             } catch (SocketException) {
@@ -687,15 +687,15 @@ internal class Launcher : Form {
             f.ClientSize = new Size(520, 270);
             f.BackColor = Concrete; f.ForeColor = Chalk;
             f.Font = Font;
-            Label l1 = new Label();
-            l1.Text = "Server address (IP or name of the PC that runs the CrimeCraft server). Default: " + DefaultHost;
-            l1.SetBounds(16, 14, 488, 48);
+            Label lblHost = new Label();
+            lblHost.Text = "Server address (IP or name of the PC that runs the CrimeCraft server). Default: " + DefaultHost;
+            lblHost.SetBounds(16, 14, 488, 48);
             TextBox tbHost = new TextBox();
             tbHost.SetBounds(16, 66, 488, 24);
             tbHost.Text = Host;
-            Label l2 = new Label();
-            l2.Text = "Website address (leave empty for http://<server address>/crimecraft/):";
-            l2.SetBounds(16, 100, 488, 20);
+            Label lblSite = new Label();
+            lblSite.Text = "Website address (leave empty for http://<server address>/crimecraft/):";
+            lblSite.SetBounds(16, 100, 488, 20);
             TextBox tbSite = new TextBox();
             tbSite.SetBounds(16, 122, 488, 24);
             tbSite.Text = Get("site", "");
@@ -703,9 +703,9 @@ internal class Launcher : Form {
             cbSteam.Text = "Start the game with the -STEAM flag (normally off)";
             cbSteam.SetBounds(16, 158, 488, 24);
             cbSteam.Checked = Get("steam", "0") == "1";
-            Label l4 = new Label();
-            l4.Text = "Game program (empty = Binaries\\CrimeCraft.exe next to this launcher):";
-            l4.SetBounds(16, 186, 488, 20);
+            Label lblGame = new Label();
+            lblGame.Text = "Game program (empty = Binaries\\CrimeCraft.exe next to this launcher):";
+            lblGame.SetBounds(16, 186, 488, 20);
             TextBox tbGame = new TextBox();
             tbGame.SetBounds(16, 206, 488, 24);
             tbGame.Text = Get("game", "");
@@ -725,10 +725,10 @@ internal class Launcher : Form {
                     SaveCfg();
                 }
             };
-            f.Controls.Add(l1); f.Controls.Add(tbHost);
-            f.Controls.Add(l2); f.Controls.Add(tbSite);
+            f.Controls.Add(lblHost); f.Controls.Add(tbHost);
+            f.Controls.Add(lblSite); f.Controls.Add(tbSite);
             f.Controls.Add(cbSteam);
-            f.Controls.Add(l4); f.Controls.Add(tbGame);
+            f.Controls.Add(lblGame); f.Controls.Add(tbGame);
             f.Controls.Add(save); f.Controls.Add(cancel); f.Controls.Add(forget);
             f.AcceptButton = save; f.CancelButton = cancel;
             while (true) {
